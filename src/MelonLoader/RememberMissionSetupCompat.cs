@@ -224,3 +224,63 @@ public abstract class MelonPreferences_Entry
     public abstract object BoxedValue { get; set; }
     public abstract void ResetToDefault();
 }
+
+public sealed class MelonPreferences_Entry<T> : MelonPreferences_Entry
+{
+    readonly ConfigEntry<T> _raw;
+
+    internal MelonPreferences_Entry(MelonPreferences_Category category, ConfigEntry<T> raw, string identifier, string displayName, string description, bool isHidden)
+    {
+        Category = category; _raw = raw; Identifier = identifier; DisplayName = displayName; Description = description; IsHidden = isHidden;
+    }
+
+    /// <summary>
+    /// Reads and writes the BepInEx entry; a set that changes the value fires
+    /// OnEntryValueChangedUntyped with the old and the new value.
+    /// </summary>
+    public T Value
+    {
+        get => _raw.Value;
+        set
+        {
+            var old = _raw.Value;
+            if (EqualityComparer<T>.Default.Equals(old, value)) return;
+            _raw.Value = value;
+            OnEntryValueChangedUntyped.Invoke(old, value);
+        }
+    }
+
+    public override ConfigEntryBase Raw => _raw;
+    public override object BoxedValue { get => Value; set => Value = (T)value; }
+    public override void ResetToDefault() => Value = (T)_raw.DefaultValue;
+}
+
+public sealed class MelonEvent<T1, T2>
+{
+    Action<T1, T2> _handlers;
+    public void Subscribe(Action<T1, T2> handler) => _handlers += handler;
+    public void Invoke(T1 arg1, T2 arg2) => _handlers?.Invoke(arg1, arg2);
+}
+
+public static class MelonLogger
+{
+    public sealed class Instance
+    {
+        readonly ManualLogSource _log;
+        public Instance(ManualLogSource log) => _log = log;
+        public void Msg(string text) => _log.LogInfo(text);
+        public void Warning(string text) => _log.LogWarning(text);
+        public void Error(string text) => _log.LogError(text);
+    }
+}
+
+/// <summary>
+/// The tags a settings menu reads from an entry's description.
+/// </summary>
+public sealed class ConfigurationManagerAttributes
+{
+    public string DispName;
+    public bool? Browsable;
+    public int? Order;
+    public string Category;
+}
