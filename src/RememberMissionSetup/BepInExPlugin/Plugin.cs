@@ -27,4 +27,8 @@ public class Runner : MonoBehaviour
     /// </summary>
     public Runner(System.IntPtr ptr) : base(ptr) { }
     private void Update() => MelonLoader.MelonCompat.Update();
+    private void LateUpdate() => MelonLoader.MelonCompat.LateUpdate();
+    private void FixedUpdate() => MelonLoader.MelonCompat.FixedUpdate();
+    private void OnGUI() => MelonLoader.MelonCompat.OnGUI();
+    private void OnApplicationQuit() => MelonLoader.MelonCompat.Quit();
 }
