@@ -103,11 +103,10 @@ public class RememberMissionSetupMod : MelonMod
         if (_restoring) return; // may fire while we set things back
         try
         {
-            var mm = __instance?.TryCast<MainMenuManager>();
             // Only the host's selection on a spawned lobby is saved.
-            if (mm == null || !mm.IsSpawned || !mm.IsHost) return;
-            var world = mm.CurrentWorld.Value.ToString();
-            var difficulty = mm.CurrentDifficulty.Value.ToString();
+            if (__instance == null || !__instance.IsSpawned || !__instance.IsHost) return;
+            var world = __instance.CurrentWorld.Value.ToString();
+            var difficulty = __instance.CurrentDifficulty.Value.ToString();
             // Skips the file write when nothing changed.
             if (SavedRealm.Value == world && SavedThreat.Value == difficulty) return;
             SavedRealm.Value = world;
