@@ -254,7 +254,7 @@ public class RememberMissionSetupMod : MelonMod
             var unlocked = config != null ? config.GetUnlockedStacks() : 0;
             // Clamps to unlocked stacks: saved 5 with 3 unlocked gives 3; with 0 unlocked or no
             // config the saved level is kept.
-            if (unlocked > 0) stacks = System.Math.Min(stacks, unlocked);
+            if (unlocked > 0) stacks = Math.Min(stacks, unlocked);
             if (stacks > 0) wanted[id] = stacks;
         }
         var curses = player.GetActiveCurses();
