@@ -61,16 +61,16 @@ internal static partial class RememberIndulgence
         // An empty saved value means nothing was picked, so nothing is bought.
         if (string.IsNullOrEmpty(Saved.Value)) return;
         var svc = new IndulgencePurchaseService(new ILocalPlayer(player.Pointer));
-        var lvl = player.indulgenceManager;
+        var manager = player.indulgenceManager;
         var bought = new List<string>();
         var skipped = new List<string>();
-        foreach (var kv in Saved.Value.Split(','))
+        foreach (var part in Saved.Value.Split(','))
         {
-            var p = kv.Split(':');
+            var kv = part.Split(':');
             // A malformed pair or an unknown id is skipped, and the remaining pairs are still
             // processed.
-            if (p.Length != 2 || !Enum.TryParse(p[0], out IndulgenceId id) || !int.TryParse(p[1], out int want)) continue;
-            int have = lvl != null ? lvl.GetStackCount(id) : 0;
+            if (kv.Length != 2 || !Enum.TryParse(kv[0], out IndulgenceId id) || !int.TryParse(kv[1], out int want)) continue;
+            int have = manager != null ? manager.GetStackCount(id) : 0;
             int n = 0;
             // Buys only the shortfall: want 3 with 1 held gives at most 2 purchases, and holding 3
             // or more buys none.
